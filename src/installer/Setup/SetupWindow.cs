@@ -107,8 +107,8 @@ namespace QuabeNex
             return root;
         }
 
-        static TextBlock H(string t, string color) { return H(t, color, 0); }
-        static TextBlock H(string t, string color, int top)
+        internal static TextBlock H(string t, string color) { return H(t, color, 0); }
+        internal static TextBlock H(string t, string color, int top)
         {
             return new TextBlock { Text = t, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Theme.B(color), Margin = new Thickness(0, top, 0, 2) };
         }
@@ -124,11 +124,11 @@ namespace QuabeNex
             Grid.SetColumn(tb, 1); g.Children.Add(tb);
             return g;
         }
-        static CheckBox MakeCheck(string text, bool isChecked)
+        internal static CheckBox MakeCheck(string text, bool isChecked)
         {
             return new CheckBox { Content = text, IsChecked = isChecked, FontSize = 12.5, FontFamily = Theme.YaHei, Margin = new Thickness(0, 4, 0, 0), Foreground = Theme.B("#333333") };
         }
-        static Button BigBtn(string text, RoutedEventHandler h, string bg, string fg, bool bold)
+        internal static Button BigBtn(string text, RoutedEventHandler h, string bg, string fg, bool bold)
         {
             var b = new Button { Content = text, Width = 108, Height = 34, FontSize = 13, FontFamily = Theme.YaHei, Background = Theme.B(bg), Foreground = Theme.B(fg), BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
             if (bold) b.FontWeight = FontWeights.Bold;
