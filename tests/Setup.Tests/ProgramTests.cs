@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace QuabeNex.Tests
@@ -7,6 +8,16 @@ namespace QuabeNex.Tests
     // 需在 Mono 下以 MONO_IOMAP=all 运行（见 README）
     public class ProgramTests
     {
+        const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RalsarioFiscalNav";
+        static readonly string ConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "青木软件工作室", "青木财会网址导航");
+
+        static string NewTempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "qingmu_test_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         [Fact]
         public void IsValidPathImpl_Rules()
         {
@@ -14,6 +25,59 @@ namespace QuabeNex.Tests
             Assert.False(Program.IsValidPathImpl(@"C:\a" + Path.GetInvalidPathChars()[0]));
             Assert.False(Program.IsValidPathImpl("C:"));
             Assert.True(Program.IsValidPathImpl(@"C:\青木财会网址导航"));
+        }
+
+        [Fact]
+        public void DoUninstall_RemovesShortcutsAndKey_DeletesConfigOnlyWhenAsked()
+        {
+            // 在 Mono 下 SpecialFolder.Programs 为空，开始菜单路径相对于当前目录：放进临时目录
+            string cwd = Environment.CurrentDirectory, tmp = NewTempDir();
+            string desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            bool madeDesktop = !Directory.Exists(desktopDir);
+            try
+            {
+                Environment.CurrentDirectory = tmp;
+                string desktopLnk = Path.Combine(desktopDir, "青木财会网址导航.lnk");
+                string smDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "青木财会网址导航");
+                Directory.CreateDirectory(desktopDir);
+                Directory.CreateDirectory(smDir);
+                File.WriteAllText(desktopLnk, "lnk");
+                File.WriteAllText(Path.Combine(smDir, "青木财会网址导航.lnk"), "lnk");
+                Registry.CurrentUser.CreateSubKey(UninstallKey).Close();
+                Directory.CreateDirectory(ConfigDir);
+                string installDir = Path.Combine(tmp, "not_installed");
+
+                Program.DoUninstall(installDir, false);
+                Assert.False(File.Exists(desktopLnk));
+                Assert.False(Directory.Exists(smDir));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
+                Assert.True(Directory.Exists(ConfigDir));
+
+                Program.DoUninstall(installDir, true);
+                Assert.False(Directory.Exists(ConfigDir));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(tmp, true);
+                if (madeDesktop) Directory.Delete(desktopDir, true);
+                if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
+                Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+            }
+        }
+
+        [Fact]
+        public void InstallDirFromMarker_FirstLineOfMarkerElseOwnFolder()
+        {
+            string exeDir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            string marker = Path.Combine(exeDir, "uninstall.dat");
+            Assert.Equal(exeDir, Program.InstallDirFromMarker());
+            try
+            {
+                File.WriteAllText(marker, @"D:\青木财会网址导航" + "\r\n青木财会网址导航\r\n青木软件工作室");
+                Assert.Equal(@"D:\青木财会网址导航", Program.InstallDirFromMarker());
+            }
+            finally { File.Delete(marker); }
         }
     }
 }

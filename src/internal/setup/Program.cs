@@ -57,6 +57,9 @@ namespace QuabeNex
                         targetOverride = a.Substring(3).Trim('"');
                 }
             }
+            // 安装目录下的 卸载.exe（setup.exe 的副本）直接进入卸载
+            if (string.Equals(Path.GetFileName(Assembly.GetExecutingAssembly().Location), "卸载.exe", StringComparison.OrdinalIgnoreCase))
+                uninstall = true;
 
             // 纯静默自检（无 GUI）
             if (selftest)
@@ -173,7 +176,7 @@ namespace QuabeNex
                 check("打赏码 alipay.png 已释放", File.Exists(Path.Combine(tmp, "Resources", "donate", "alipay.png")));
                 check("主程序体积合理(>80KB)", SafeLen(Path.Combine(tmp, "赵师傅财会网址导航.exe")) > 80000);
                 // 4 用户配置目录可写（用户设置文件真实存放位置）
-                string userDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "zalrovel", "赵师傅财会网址导航", "config");
+                string userDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "青木软件工作室", "青木财会网址导航", "config");
                 bool writable = false;
                 try
                 {
@@ -287,9 +290,9 @@ namespace QuabeNex
             try
             {
                 // 快捷方式
-                TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "赵师傅财会网址导航.lnk"));
-                TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "赵师傅财会网址导航", "赵师傅财会网址导航.lnk"));
-                TryRemoveDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "赵师傅财会网址导航"));
+                TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "青木财会网址导航.lnk"));
+                TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "青木财会网址导航", "青木财会网址导航.lnk"));
+                TryRemoveDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "青木财会网址导航"));
                 // 注册表
                 try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RalsarioFiscalNav", false); } catch { }
                 // 用户配置（仅在用户勾选时删除）
@@ -297,7 +300,7 @@ namespace QuabeNex
                 {
                     try
                     {
-                        string ud = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "zalrovel", "赵师傅财会网址导航");
+                        string ud = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "青木软件工作室", "青木财会网址导航");
                         if (Directory.Exists(ud)) Directory.Delete(ud, true);
                     }
                     catch { }
