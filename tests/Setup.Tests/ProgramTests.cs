@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -25,6 +26,36 @@ namespace QuabeNex.Tests
             Assert.False(Program.IsValidPathImpl(@"C:\a" + Path.GetInvalidPathChars()[0]));
             Assert.False(Program.IsValidPathImpl("C:"));
             Assert.True(Program.IsValidPathImpl(@"C:\青木财会网址导航"));
+        }
+
+        [Fact]
+        public void ExtractPayloadImpl_LeavesProgramUnderShortcutNameAndDonateImages()
+        {
+            string dir = NewTempDir();
+            try
+            {
+                Program.ExtractPayloadImpl(dir);
+                Assert.True(File.Exists(Path.Combine(dir, "青木财会网址导航.exe")));
+                Assert.False(File.Exists(Path.Combine(dir, "RalsarioFiscalNav.exe")));
+                Assert.True(File.Exists(Path.Combine(dir, "Resources", "donate", "wechat.png")));
+                Assert.True(File.Exists(Path.Combine(dir, "Resources", "donate", "alipay.png")));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void SilentSelfTest_ReportsPayloadProgramImagesConfigAndPathChecks()
+        {
+            MethodInfo selfTest = typeof(Program).GetMethod("SilentSelfTest", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                selfTest.Invoke(null, null);
+                string report = File.ReadAllText(Path.Combine(Path.GetTempPath(), "zhaosetup_selftest.txt"));
+                foreach (string name in new[] { "安装包内嵌 payload 资源存在", "主程序已释放并可执行", "打赏码 wechat.png 已释放", "打赏码 alipay.png 已释放",
+                    "用户配置目录可写（默认省份可永久保存）", "安装路径合法性校验", "非法路径被拒绝" })
+                    Assert.Contains("[PASS] " + name, report);
+            }
+            finally { if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true); }
         }
 
         [Fact]

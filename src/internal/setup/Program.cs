@@ -171,10 +171,10 @@ namespace QuabeNex
                 check("安装包内嵌 payload 资源存在", Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zpk") != null);
                 // 2 释放并确认主程序
                 ExtractPayloadStatic(tmp);
-                check("主程序已释放并可执行", File.Exists(Path.Combine(tmp, "赵师傅财会网址导航.exe")));
+                check("主程序已释放并可执行", File.Exists(Path.Combine(tmp, "青木财会网址导航.exe")));
                 check("打赏码 wechat.png 已释放", File.Exists(Path.Combine(tmp, "Resources", "donate", "wechat.png")));
                 check("打赏码 alipay.png 已释放", File.Exists(Path.Combine(tmp, "Resources", "donate", "alipay.png")));
-                check("主程序体积合理(>80KB)", SafeLen(Path.Combine(tmp, "赵师傅财会网址导航.exe")) > 80000);
+                check("主程序体积合理(>80KB)", SafeLen(Path.Combine(tmp, "青木财会网址导航.exe")) > 80000);
                 // 4 用户配置目录可写（用户设置文件真实存放位置）
                 string userDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "青木软件工作室", "青木财会网址导航", "config");
                 bool writable = false;
@@ -250,7 +250,7 @@ namespace QuabeNex
             // 归一化主程序名：始终使用快捷方式约定的名称，
             // 避免快捷方式 / 注册表指向的可执行文件不存在
             string zipName = Path.Combine(targetDir, "RalsarioFiscalNav.exe");
-            string cleanName = Path.Combine(targetDir, "赵师傅财会网址导航.exe");
+            string cleanName = Path.Combine(targetDir, "青木财会网址导航.exe");
             if (File.Exists(zipName))
             {
                 try
