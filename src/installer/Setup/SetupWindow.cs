@@ -19,7 +19,7 @@ namespace QuabeNex
         Button _installBtn, _browseBtn;
         bool _busy;
 
-        public SetupWindow()
+        public SetupWindow(string installDir = null)
         {
             Title = "青木财会网址导航 安装向导 v1.2.2";
             Width = 620; Height = 480; ResizeMode = ResizeMode.NoResize;
@@ -27,6 +27,7 @@ namespace QuabeNex
             FontFamily = Theme.YaHei; Background = Theme.B("#F5F7FB");
             WindowStyle = WindowStyle.SingleBorderWindow;
             Content = Build();
+            if (!String.IsNullOrEmpty(installDir)) _dirBox.Text = installDir;
         }
 
         UIElement Build()

@@ -91,7 +91,7 @@ namespace QuabeNex
                 if (uninstall)
                     app.Run(new UninstallWindow());
                 else
-                    app.Run(new SetupWindow());
+                    app.Run(new SetupWindow(targetOverride));
                 return 0;
             }
             catch (Exception ex)
