@@ -141,11 +141,11 @@ namespace QuabeNex
         {
             try
             {
-                string x86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                if (!String.IsNullOrEmpty(x86)) return System.IO.Path.Combine(x86, "青木财会网址导航");
+                string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                if (!String.IsNullOrEmpty(local)) return System.IO.Path.Combine(local, "青木财会网址导航");
             }
             catch { }
-            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "青木财会网址导航");
+            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "青木财会网址导航");
         }
 
         void BrowseFolder()
