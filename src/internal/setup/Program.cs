@@ -21,8 +21,7 @@ namespace QuabeNex
                 int n;
                 while ((n = ds.Read(buf, 0, buf.Length)) > 0)
                     outMs.Write(buf, 0, n);
-                byte[] res = outMs.ToArray();
-                return res;
+                return outMs.ToArray();
             }
         }
 
