@@ -163,15 +163,15 @@ namespace QuabeNex
             try
             {
                 Directory.CreateDirectory(tmp);
-                // 1 payload 资源存在
+                // payload 资源存在
                 check("安装包内嵌 payload 资源存在", Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zpk") != null);
-                // 2 释放并确认主程序
+                // 释放并确认主程序
                 ExtractPayloadStatic(tmp);
                 check("主程序已释放并可执行", File.Exists(Path.Combine(tmp, "青木财会网址导航.exe")));
                 check("打赏码 wechat.png 已释放", File.Exists(Path.Combine(tmp, "Resources", "donate", "wechat.png")));
                 check("打赏码 alipay.png 已释放", File.Exists(Path.Combine(tmp, "Resources", "donate", "alipay.png")));
                 check("主程序体积合理(>80KB)", SafeLen(Path.Combine(tmp, "青木财会网址导航.exe")) > 80000);
-                // 4 用户配置目录可写（用户设置文件真实存放位置）
+                // 用户配置目录可写（用户设置文件真实存放位置）
                 string userDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "青木软件工作室", "青木财会网址导航", "config");
                 bool writable = false;
                 try
@@ -183,7 +183,7 @@ namespace QuabeNex
                 }
                 catch { }
                 check("用户配置目录可写（默认省份可永久保存）", writable);
-                // 3 路径合法性校验
+                // 路径合法性校验
                 check("安装路径合法性校验", IsValidPathStatic(@"C:\Temp\TestApp"));
                 check("非法路径被拒绝", !IsValidPathStatic(""));
             }
