@@ -245,14 +245,14 @@ namespace QuabeNex
 
             // 归一化主程序名：始终使用快捷方式约定的名称，
             // 避免快捷方式 / 注册表指向的可执行文件不存在
-            string zipName = Path.Combine(targetDir, "RalsarioFiscalNav.exe");
+            string packedName = Path.Combine(targetDir, "RalsarioFiscalNav.exe");
             string cleanName = Path.Combine(targetDir, "青木财会网址导航.exe");
-            if (File.Exists(zipName))
+            if (File.Exists(packedName))
             {
                 try
                 {
                     if (File.Exists(cleanName)) File.Delete(cleanName);
-                    File.Move(zipName, cleanName);
+                    File.Move(packedName, cleanName);
                 }
                 catch { }
             }
